@@ -254,8 +254,8 @@ namespace LicenseManager {
     private String ComputeDeactivationCode(String datenum, String machine, String sku, String major, String minor) {
       DateTime dt = NT(datenum);
       dt = dt.Date;
-      int nt = Convert.ToInt32(TN(dt));
-      int workitem = nt + StringToLargeNumber(machine) + StringToLargeNumber(sku) + StringToLargeNumber(major) + StringToLargeNumber(minor);
+      long nt = Convert.ToInt64(TN(dt));
+      long workitem = nt + StringToLargeNumber(machine) + StringToLargeNumber(sku) + StringToLargeNumber(major) + StringToLargeNumber(minor);
       String item = workitem.ToString();
       return E2(item, "DEACTIVATIONKEYPLACEHOLDER");
     }
@@ -281,22 +281,22 @@ namespace LicenseManager {
     //    number = (((((year-1999)*100+month)*100+day)*100+hour)*100+minute)
 
     static String TN(DateTime time) {
-      return ((((((time.Year - 1999) * 100 + time.Month) * 100 + time.Day) * 100 + time.Hour) * 100 + time.Minute)).ToString();
+      return ((((((time.Year - 1999) * 100L + time.Month) * 100 + time.Day) * 100 + time.Hour) * 100 + time.Minute)).ToString();
     }
 
     // NT(x) where x is the result of TN(date) just returns the corresponding DateTime
 
     static DateTime NT(String number) {
-      int n0 = Convert.ToInt32(number);
-      int minute = n0 % 100;
-      int n1 = n0 / 100;
+      long n0 = Convert.ToInt64(number);
+      int minute = (int)(n0 % 100);
+      int n1 = (int)(n0 / 100);
       int hour = n1 % 100;
       int n2 = n1 / 100;
       int day = n2 % 100;
       int n3 = n2 / 100;
       int month = n3 % 100;
       int n4 = n3 / 100;
-      return new DateTime(n4 / 100 % 100 + 1999, month, day, hour, minute, 0, 0);
+      return new DateTime(n4 + 1999, month, day, hour, minute, 0, 0);
     }
 
 
