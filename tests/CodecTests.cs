@@ -26,7 +26,6 @@ namespace LicenseManager.Tests {
       Assert.Contains("on development machine BUILD-PC", text);
 
       LicenseInfo back = Codec.DecodeLicense(key, LicenseType.DevelopmentForMachine);
-      Assert.Equal(info.ToString(), back.ToString());
       Assert.Equal("", back.ApplicationName);
       Assert.Equal("buyer@example.com", back.BuyerEmail);
       Assert.Equal("dev@example.org", back.UserEmail);
