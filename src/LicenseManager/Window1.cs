@@ -239,12 +239,12 @@ namespace LicenseManager {
     }
 
     private int StringToLargeNumber(String item) {
-      const String alpay = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ abcdefghijklmnopqrstuvwxyz";
+      const String alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ abcdefghijklmnopqrstuvwxyz";
       String aitem = item.ToUpper();
       long nitem = 0;
       int count = Math.Min(aitem.Length, 10);
       for (int i = 0; i < count; i++) {
-        int ch = alpay.IndexOf(aitem[i]);
+        int ch = alphabet.IndexOf(aitem[i]);
         if (ch != -1) ch++;
         nitem = nitem * 2 + ch;
       }
@@ -261,16 +261,16 @@ namespace LicenseManager {
     }
 
     private String E2(String t, String k) {
-      const String alpay = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ abcdefghijklmnopqrstuvwxyz";
+      const String alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ abcdefghijklmnopqrstuvwxyz";
       int b = 0;
       String answer = "";
       for (int offa = 1; offa <= t.Length; offa++) {
-        int a = alpay.IndexOf(t[offa-1]) + 1;
+        int a = alphabet.IndexOf(t[offa-1]) + 1;
         int offk = ((offa - 1) % k.Length) + 1;
-        int z = alpay.IndexOf(k[offk-1]) + 1;
+        int z = alphabet.IndexOf(k[offk-1]) + 1;
         int y = ((a - 1 + z * 1023 + b) % 10) + 1;
         b = y;
-        answer += alpay[y-1].ToString();
+        answer += alphabet[y-1].ToString();
       }
       return answer;
     }
