@@ -142,17 +142,17 @@ public class LicenseInfo {
   /// To get an instance of this class, use Codec.DecodeLicense or Parse.
   /// </remarks>
   public override String ToString() {
-    return Generate(this.ApplicationName) + "|" +
-           Generate(this.BuyerEmail) + "|" +
-           Generate(this.UserEmail) + "|" +
-           Generate(this.Component) + "|" +
-           Generate(this.MajorVersion.ToString(CultureInfo.InvariantCulture)) + "|" +
-           Generate(this.MinorVersion.ToString(CultureInfo.InvariantCulture)) + "|" +
-           Generate(this.MachineName) + "|" +
-           Generate(this.UserName);
+    return RemoveBars(this.ApplicationName) + "|" +
+           RemoveBars(this.BuyerEmail) + "|" +
+           RemoveBars(this.UserEmail) + "|" +
+           RemoveBars(this.Component) + "|" +
+           RemoveBars(this.MajorVersion.ToString(CultureInfo.InvariantCulture)) + "|" +
+           RemoveBars(this.MinorVersion.ToString(CultureInfo.InvariantCulture)) + "|" +
+           RemoveBars(this.MachineName) + "|" +
+           RemoveBars(this.UserName);
   }
 
-  private String Generate(String s) {
+  private String RemoveBars(String s) {
     if (s.IndexOf('|') < 0) return s;
     return s.Replace("|", "");
   }
