@@ -221,7 +221,7 @@ namespace LicenseManager {
           Registry.CurrentUser.DeleteSubKeyTree(this.RegistryPath);
         } catch (Exception) { }
         // now go to web page describing new license key request
-        String timenum = TN(DateTime.Today).ToString();
+        String timenum = TN(DateTime.Today);
         String machine = this.CurrentMachineName;
         String sku = "*";  // denotes "all components" deactivation
         String major = "0";
@@ -256,8 +256,7 @@ namespace LicenseManager {
       dt = dt.Date;
       long nt = Convert.ToInt64(TN(dt));
       long workitem = nt + StringToLargeNumber(machine) + StringToLargeNumber(sku) + StringToLargeNumber(major) + StringToLargeNumber(minor);
-      String item = workitem.ToString();
-      return E2(item, "DEACTIVATIONKEYPLACEHOLDER");
+      return E2(workitem.ToString(), "DEACTIVATIONKEYPLACEHOLDER");
     }
 
     private String E2(String t, String k) {
